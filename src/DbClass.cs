@@ -125,11 +125,11 @@ namespace DropDB_PL
 		// Datu bāzes dzēšana
 		public static void deleteDB(List<string> item, SqlConnectionStringBuilder sb, bool corrupt)
 		{
-			try
+			// Error 3701 or 3702 skips that database and the rest of the list is still dropped;
+			// any other number is rethrown.
+			foreach (string str in item) 
 			{
-				// The first SqlException stops the loop, so later databases in the list are not
-				// dropped; error 3701 or 3702 is swallowed silently, any other number is rethrown.
-				foreach (string str in item) 
+				try
 				{
 					// Sessions are ended first because DROP DATABASE fails while the database is
 					// in use.
@@ -148,12 +148,12 @@ namespace DropDB_PL
 					cmd1.ExecuteNonQuery();
 					conn.Close();
 				}
-			}
-			catch (SqlException se)
-			{
-				if (se.Number != 3701 && se.Number != 3702)
+				catch (SqlException se)
 				{
-					throw;
+					if (se.Number != 3701 && se.Number != 3702)
+					{
+						throw;
+					}
 				}
 			}
 		}
