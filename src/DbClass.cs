@@ -141,12 +141,13 @@ namespace DropDB_PL
 
 					string drop = string.Format("DROP DATABASE [{0}]", EscapeName(str));
 
-					SqlConnection conn = new SqlConnection(sb.ToString());
-					SqlCommand cmd1 = new SqlCommand(drop, conn);
-
-					conn.Open();
-					cmd1.ExecuteNonQuery();
-					conn.Close();
+					using (SqlConnection conn = new SqlConnection(sb.ToString()))
+					using (SqlCommand cmd1 = new SqlCommand(drop, conn))
+					{
+						conn.Open();
+						cmd1.ExecuteNonQuery();
+						conn.Close();
+					}
 				}
 				catch (SqlException se)
 				{
@@ -166,28 +167,30 @@ namespace DropDB_PL
 			// A database whose sysobjects holds tjdDatabasePublicData counts as a product
 			// database; any failure, such as an unreadable database, returns false.
 			string sqlSelect = String.Format("select count(*) as X from [{0}].dbo.sysobjects where name='tjdDatabasePublicData'", EscapeName(databaseName));
-			SqlConnection conn = new SqlConnection(sb.ToString());
-			SqlCommand cmd = new SqlCommand(sqlSelect, conn);
-			SqlDataReader dr = null;
-			try
+			using (SqlConnection conn = new SqlConnection(sb.ToString()))
+			using (SqlCommand cmd = new SqlCommand(sqlSelect, conn))
 			{
-				conn.Open();
-				dr = cmd.ExecuteReader();
-				Int32 count = 0;
-
-				while (dr.Read())
+				SqlDataReader dr = null;
+				try
 				{
-					count = Convert.ToInt32(dr["X"].ToString());
+					conn.Open();
+					dr = cmd.ExecuteReader();
+					Int32 count = 0;
+
+					while (dr.Read())
+					{
+						count = Convert.ToInt32(dr["X"].ToString());
+					}
+
+					conn.Close();
+
+					if (count > 0) return true;
+					return false;
 				}
-
-				conn.Close();
-
-				if (count > 0) return true;
-				return false;
-			}
-			catch (Exception)
-			{
-				return false;
+				catch (Exception)
+				{
+					return false;
+				}
 			}
 		}
 
@@ -198,23 +201,25 @@ namespace DropDB_PL
 
 		public static List<string> getSessions(string db, SqlConnectionStringBuilder sb)
 		{
-			SqlConnection conn = new SqlConnection(sb.ToString());
-			List<string> spids = new List<string>();
-
-			// The name is passed as a parameter, so no escaping is needed; spids come back as text
-			// and are put straight into KILL.
-			SqlCommand cmd = new SqlCommand("select spid from master.dbo.sysprocesses where dbid = db_id(@db)", conn);
-			cmd.Parameters.AddWithValue("@db", (object)db ?? string.Empty);
-			SqlDataReader dr = null;
-			conn.Open();
-			dr = cmd.ExecuteReader();
-
-			while (dr.Read())
+			using (SqlConnection conn = new SqlConnection(sb.ToString()))
 			{
-				spids.Add(dr["spid"].ToString());
+				List<string> spids = new List<string>();
+
+				// The name is passed as a parameter, so no escaping is needed; spids come back as text
+				// and are put straight into KILL.
+				SqlCommand cmd = new SqlCommand("select spid from master.dbo.sysprocesses where dbid = db_id(@db)", conn);
+				cmd.Parameters.AddWithValue("@db", (object)db ?? string.Empty);
+				SqlDataReader dr = null;
+				conn.Open();
+				dr = cmd.ExecuteReader();
+
+				while (dr.Read())
+				{
+					spids.Add(dr["spid"].ToString());
+				}
+				conn.Close();
+				return spids;
 			}
-			conn.Close();
-			return spids;
 		}
 
 		public static void murder(List<string> list, SqlConnectionStringBuilder sb) 
@@ -227,12 +232,13 @@ namespace DropDB_PL
 
 				string kill = string.Format("kill {0};", spid);
 
-				SqlConnection conn = new SqlConnection(sb.ToString());
-				SqlCommand myCommand = new SqlCommand(kill, conn);
-
-				conn.Open();
-				myCommand.ExecuteNonQuery();
-				conn.Close();
+				using (SqlConnection conn = new SqlConnection(sb.ToString()))
+				using (SqlCommand myCommand = new SqlCommand(kill, conn))
+				{
+					conn.Open();
+					myCommand.ExecuteNonQuery();
+					conn.Close();
+				}
 			}
 		}
 	}
