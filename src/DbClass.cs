@@ -123,29 +123,29 @@ namespace DropDB_PL
 		}
 
 		// Datu bāzes dzēšana
-		public static void deleteDB(List<string> item, SqlConnectionStringBuilder sb, bool corrupt)
+		public static void deleteDB(List<string> databases, SqlConnectionStringBuilder sb, bool corrupt)
 		{
 			// Error 3701 or 3702 skips that database and the rest of the list is still dropped;
 			// any other number is rethrown.
-			foreach (string str in item) 
+			foreach (string database in databases) 
 			{
 				try
 				{
 					// Sessions are ended first because DROP DATABASE fails while the database is
 					// in use.
-					killSessions(str, sb);
+					killSessions(database, sb);
 
 					// Clearing the pools closes this tool's own pooled connections, which would
 					// otherwise keep the database in use.
 					SqlConnection.ClearAllPools();
 
-					string drop = string.Format("DROP DATABASE [{0}]", EscapeName(str));
+					string drop = string.Format("DROP DATABASE [{0}]", EscapeName(database));
 
 					using (SqlConnection conn = new SqlConnection(sb.ToString()))
-					using (SqlCommand cmd1 = new SqlCommand(drop, conn))
+					using (SqlCommand cmd = new SqlCommand(drop, conn))
 					{
 						conn.Open();
-						cmd1.ExecuteNonQuery();
+						cmd.ExecuteNonQuery();
 						conn.Close();
 					}
 				}
