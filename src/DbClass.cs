@@ -208,7 +208,7 @@ namespace DropDB_PL
 				// The name is passed as a parameter, so no escaping is needed; spids come back as text
 				// and are put straight into KILL.
 				SqlCommand cmd = new SqlCommand("select spid from master.dbo.sysprocesses where dbid = db_id(@db)", conn);
-				cmd.Parameters.AddWithValue("@db", (object)db ?? string.Empty);
+				cmd.Parameters.AddWithValue("@db", db ?? string.Empty);
 				SqlDataReader dr = null;
 				conn.Open();
 				dr = cmd.ExecuteReader();
